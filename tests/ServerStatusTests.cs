@@ -33,6 +33,9 @@ public class ServerStatusClientTests
         return await client.CheckAsync(token).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    private static async Task<HttpResponseMessage> Never(CancellationToken token)
+    { await Task.Delay(Timeout.Infinite, token); return null!; }
+
     private static async Task<ServerAvailability> Availability(Func<CancellationToken, Task<HttpResponseMessage>> answer) =>
         (await Check(new Handler(answer))).Availability;
 
@@ -81,7 +84,7 @@ public class ServerStatusClientTests
     {
         Assert.Equal(ServerAvailability.Unknown, await Availability(_ => throw new HttpRequestException("refused")));
         var started = DateTimeOffset.UtcNow;
-        Assert.Equal(ServerAvailability.Unknown, await Availability(async token => { await Task.Delay(Timeout.Infinite, token); return null!; }));
+        Assert.Equal(ServerAvailability.Unknown, await Availability(Never));
         Assert.InRange(DateTimeOffset.UtcNow - started, TimeSpan.FromSeconds(4.5), TimeSpan.FromSeconds(8));
     }
 
@@ -93,7 +96,7 @@ public class ServerStatusClientTests
         using var cancel = new CancellationTokenSource();
         if (before) cancel.Cancel(); else cancel.CancelAfter(200);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            Check(new Handler(async token => { await Task.Delay(Timeout.Infinite, token); return null!; }), cancel.Token));
+            Check(new Handler(Never), cancel.Token));
     }
 
     [Theory]

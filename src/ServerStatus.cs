@@ -100,7 +100,7 @@ public sealed class ServerStatusClient : IDisposable
         // The count check must stay first. It guarantees that all four keys exist before the
         // indexers below run, so none of them can throw.
         if (properties.Count != 4
-            || properties["schema"].ValueKind != JsonValueKind.Number || !properties["schema"].TryGetInt32(out var v) || v != 1
+            || properties["schema"].ValueKind != JsonValueKind.Number || !properties["schema"].TryGetInt32(out var schemaVersion) || schemaVersion != 1
             || properties["service"].ValueKind != JsonValueKind.String || properties["service"].GetString() != "calretra-game"
             || properties["state"].ValueKind != JsonValueKind.String
             || properties["checkedAtUtc"].ValueKind != JsonValueKind.String) return ServerAvailability.Unknown;

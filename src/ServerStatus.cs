@@ -111,8 +111,7 @@ public sealed class ServerStatusClient : IDisposable
             || observed - at > MaximumAge || at - observed > MaximumFutureOffset)
             return ServerAvailability.Unknown;
         // Matching is ordinal and case-sensitive; any other state string is Unknown.
-        var availability = properties["state"].GetString() switch { "online" => ServerAvailability.Online, "offline" => ServerAvailability.Offline, "maintenance" => ServerAvailability.Maintenance, _ => ServerAvailability.Unknown };
-        return availability;
+        return properties["state"].GetString() switch { "online" => ServerAvailability.Online, "offline" => ServerAvailability.Offline, "maintenance" => ServerAvailability.Maintenance, _ => ServerAvailability.Unknown };
     }
 
     /// <summary>

@@ -73,9 +73,9 @@ public class ServerStatusClientTests
     [Theory]
     [InlineData(302, null, null, 0, ServerAvailability.Unknown)]
     [InlineData(200, "gzip", null, 0, ServerAvailability.Unknown)]
-    [InlineData(200, null, 4097, 0, ServerAvailability.Unknown)]
-    [InlineData(200, null, null, 4097, ServerAvailability.Unknown)]
-    [InlineData(200, null, null, 4096, ServerAvailability.Online)]
+    [InlineData(200, null, ServerStatusClient.MaximumBodyBytes + 1, 0, ServerAvailability.Unknown)]
+    [InlineData(200, null, null, ServerStatusClient.MaximumBodyBytes + 1, ServerAvailability.Unknown)]
+    [InlineData(200, null, null, ServerStatusClient.MaximumBodyBytes, ServerAvailability.Online)]
     public async Task ResponseOutsideTheContractGivesUnknown(int status, string? encoding, int? length, int padTo, ServerAvailability expected) =>
         Assert.Equal(expected, await Availability(_ => Answer(status, Stamp(Valid).PadRight(padTo), length, encoding)));
 
